@@ -1,7 +1,6 @@
 /*
  * The player's settings, kept as JSON in settings.json beside the exe.
  */
-using System;
 using System.IO;
 using System.Web.Script.Serialization;
 

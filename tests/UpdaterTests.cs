@@ -92,7 +92,7 @@ namespace EvdaLin.Tests
             Run(false);
             Publish("data/world.pak", 3, 400000);
             Run(false);
-            Assert.Contains(Phase.Downloading, seen);
+            Assert.Contains("Downloading", Seen());
             Assert.Equal(400000, upd.Total);
             AssertInstalled();
         }
@@ -106,7 +106,7 @@ namespace EvdaLin.Tests
             damaged[1000] ^= 0xFF;
             File.WriteAllBytes(file, damaged);
             Run(false);
-            Assert.DoesNotContain(Phase.Downloading, seen);
+            Assert.DoesNotContain("Downloading", Seen());
             // Repair's path.
             File.Delete(Path.Combine(gameDir, ".installed.json"));
             Run(true);
