@@ -843,7 +843,7 @@ namespace EvdaLin
             if (busyAuth) return;
             string nick = E<TextBox>("InNick").Text.Trim();
             string pw = E<PasswordBox>("InPass").Password;
-            // Copied so the reply handler uses the mode the request was sent with, even if the
+            // Copied so the request goes to the endpoint of the mode it was sent with, even if the
             // user switches tabs meanwhile.
             bool reg = regMode;
             if (nick.Length == 0 || pw.Length == 0) { LoginError("Введите ник и пароль"); return; }
@@ -878,8 +878,9 @@ namespace EvdaLin
                 {
                     busyAuth = false;
                     E<Button>("LoginGo").IsEnabled = true;
-                    // Restores the button text that was replaced by "Связь с сервером…".
-                    SetRegMode(reg);
+                    // Restores the button text that was replaced by "Связь с сервером…", for the
+                    // tab selected now.
+                    SetRegMode(regMode);
                     // Any non-200 code leaves the dialog open with the server's error text, and
                     // the entered password stays.
                     if (code != 200) { LoginError(Net.Err(code, r)); return; }
