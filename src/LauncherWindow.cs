@@ -251,10 +251,9 @@ namespace EvdaLin
             // --- навигация
             foreach (var nav in new[] { "NavHome", "NavNews", "NavUpdates", "NavSettings" })
             {
-                string page = nav;
                 // Selecting a navigation radio button is the only way pages change. Other code
                 // switches pages by checking these buttons.
-                E<RadioButton>(nav).Checked += (s, e) => ShowPage(page);
+                E<RadioButton>(nav).Checked += (s, e) => ShowPage(nav);
             }
             On("Play", (s, e) => PlayClick());
 
@@ -265,7 +264,7 @@ namespace EvdaLin
             {
                 var m = E<Border>("PlayMenu");
                 if (m.Visibility != Visibility.Visible) return;
-                DependencyObject src = e.OriginalSource as DependencyObject, p = src;
+                DependencyObject p = e.OriginalSource as DependencyObject;
                 // Walks up from the clicked element. Non-visual elements such as text runs have
                 // only logical parents. A click inside the menu, or on the PlayMore button that
                 // toggles it, leaves the menu open, so PlayMore does not close and reopen it in
@@ -763,15 +762,14 @@ namespace EvdaLin
             // One pill per fixed resolution. A saved size not in Res leaves none selected.
             foreach (var res in Res)
             {
-                var rr = res;
                 var b = new RadioButton
                 {
                     Style = (Style)Win.FindResource("Pill"), GroupName = "res",
                     Content = res[0] + " × " + res[1], Margin = new Thickness(0, 0, 10, 10),
                     IsChecked = cfg.ResX == res[0] && cfg.ResY == res[1],
                 };
-                // The copied pair is saved as soon as a pill is chosen.
-                b.Checked += (s, e) => { cfg.ResX = rr[0]; cfg.ResY = rr[1]; cfg.Save(); };
+                // The pair is saved as soon as a pill is chosen.
+                b.Checked += (s, e) => { cfg.ResX = res[0]; cfg.ResY = res[1]; cfg.Save(); };
                 panel.Children.Add(b);
             }
             Bind("SetFull", cfg.Fullscreen, v => cfg.Fullscreen = v);
