@@ -156,7 +156,7 @@ namespace EvdaLin
             Win.Height = Math.Round(w * 941 / 1672);
 
             bg = Assets.Image("bg.jpg");
-            for (int i = 0; i < 3; i++) thumbs[i] = Assets.Image("thumb" + (i + 1) + ".jpg");
+            for (int i = 0; i < thumbs.Length; i++) thumbs[i] = Assets.Image("thumb" + (i + 1) + ".jpg");
             E<Image>("Bg").Source = bg;
             E<Path>("IcoGear").Data = Gear();
             // баннер обновления — кадр, вырезанный из фона.
@@ -692,7 +692,7 @@ namespace EvdaLin
             return new Border
             {
                 Width = w, Height = h, CornerRadius = new CornerRadius(r),
-                Background = new ImageBrush(thumbs[i % 3]) { Stretch = Stretch.UniformToFill },
+                Background = new ImageBrush(thumbs[i % thumbs.Length]) { Stretch = Stretch.UniformToFill },
                 BorderBrush = new SolidColorBrush(Color.FromArgb(0x3C, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
             };
